@@ -104,7 +104,10 @@ namespace ZENTAVIO.Azure.ServiceBus.Tests
             Assert.ThrowsAny<Exception>(() => TestService.Direct().getCurrentVersion());
             Assert.ThrowsAny<Exception>(() => TestService.Relay().getCurrentVersion());
         }
+    }
 
+    public class ConfigurationTests
+    {
         [Fact]
         public void ConfigurationFallsBackOnZeroAndEmptySettings()
         {

@@ -86,7 +86,7 @@ namespace ZENTAVIO.Azure.ServiceBusServer
         /**
          * Contructor to initialize the value 
          */
-        public ServerBus(string serviceNameSpace, string sasKey)
+        public ServerBus(string serviceNameSpace, string sasKey) : this()
         {
             this.ServiceNamespace = serviceNameSpace;
             this.SasKey = sasKey;
@@ -350,21 +350,19 @@ namespace ZENTAVIO.Azure.ServiceBusServer
                             {
                                 sqlCommand.CommandTimeout = timeout;
                                 sqlCommand.CommandText = insertStatement;
-                                sqlCommand.ExecuteNonQuery();
-                            }
-
-                            // This is a specific function to return a last identity
-                            if (returnIdentity)
-                            {
-                                using (IDbCommand sqlCommand = sqlConnection.CreateCommand())
+                                // This is a specific function to return a last identity, asked in the insert's own batch
+                                if (returnIdentity)
                                 {
-                                    sqlCommand.CommandTimeout = timeout;
-                                    sqlCommand.CommandText = "select SCOPE_IDENTITY() ";
+                                    sqlCommand.CommandText = insertStatement + "; select SCOPE_IDENTITY() ";
                                     Object sqlScalar = sqlCommand.ExecuteScalar();
                                     if (sqlScalar != null)
                                     {
                                         insertedRowId = sqlScalar.ToString();
                                     }
+                                }
+                                else
+                                {
+                                    sqlCommand.ExecuteNonQuery();
                                 }
                             }
                         }

@@ -104,6 +104,19 @@ namespace ZENTAVIO.Azure.ServiceBus.Tests
             Assert.ThrowsAny<Exception>(() => TestService.Direct().getCurrentVersion());
             Assert.ThrowsAny<Exception>(() => TestService.Relay().getCurrentVersion());
         }
+
+        [Fact]
+        public void ServerBusFromNamespaceAndKeyStartsWithTheDefaults()
+        {
+            var serverBus = new ServerBus("tests", "key") { nettcpEndpoint = "net.tcp://localhost:19001/ZENTAVIOServiceBus" };
+            serverBus.Initiliaze();
+            foreach (NetTcpBinding binding in serverBus.ServiceHost.Description.Endpoints.Select(e => e.Binding))
+            {
+                Assert.Equal(int.MaxValue, binding.MaxBufferSize);
+                Assert.Equal(524288, binding.MaxBufferPoolSize);
+                Assert.Equal(TimeSpan.FromSeconds(60), binding.SendTimeout);
+            }
+        }
     }
 
     public class ConfigurationTests

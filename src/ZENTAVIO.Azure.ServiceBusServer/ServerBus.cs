@@ -128,11 +128,11 @@ namespace ZENTAVIO.Azure.ServiceBusServer
             netTcpRelayBinding.MaxBufferPoolSize = MaxBufferPoolSize;
             netTcpRelayBinding.MaxBufferSize = MaxBufferSize;
             netTcpRelayBinding.MaxReceivedMessageSize = MaxReceivedMessageSize;
-            TimeSpan timeSpanReplay = new TimeSpan(0, 0, bindingTimeOut);
+            TimeSpan timeSpanRelay = new TimeSpan(0, 0, bindingTimeOut);
             netTcpRelayBinding.OpenTimeout = new TimeSpan(0, 0, 30);
             netTcpRelayBinding.CloseTimeout = new TimeSpan(0, 0, 10);
-            netTcpRelayBinding.SendTimeout = timeSpanReplay;
-            netTcpRelayBinding.ReceiveTimeout = timeSpanReplay;
+            netTcpRelayBinding.SendTimeout = timeSpanRelay;
+            netTcpRelayBinding.ReceiveTimeout = timeSpanRelay;
             // Save a copy for ExecuteQuery user view
             CommandTimeout = bindingTimeOut;
 
@@ -322,7 +322,6 @@ namespace ZENTAVIO.Azure.ServiceBusServer
                                         rowCountSelect++;
                                         if (!updateStatement.Equals("") && !externalField.Equals(""))
                                         {
-                                            int testToGet = reader.GetOrdinal(externalField);
                                             string value = reader.GetValue(reader.GetOrdinal(externalField)).ToString();
                                             updateStatementParam = updateStatement.Replace("_ID_newValue", value);
                                         }

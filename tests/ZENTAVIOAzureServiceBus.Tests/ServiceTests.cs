@@ -156,7 +156,7 @@ namespace ZENTAVIO.Azure.ServiceBus.Tests
         }
     }
 
-    public class JobTests : IClassFixture<ServiceFixture>
+    public class OperationTests : IClassFixture<ServiceFixture>
     {
         private static readonly string Odbc = ServiceFixture.Odbc;
 

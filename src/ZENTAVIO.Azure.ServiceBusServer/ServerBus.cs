@@ -352,7 +352,7 @@ namespace ZENTAVIO.Azure.ServiceBusServer
                                 // This is a specific function to return a last identity, asked in the insert's own batch
                                 if (returnIdentity)
                                 {
-                                    sqlCommand.CommandText = insertStatement + "; select SCOPE_IDENTITY() ";
+                                    sqlCommand.CommandText += "; select SCOPE_IDENTITY() ";
                                     Object sqlScalar = sqlCommand.ExecuteScalar();
                                     if (sqlScalar != null)
                                     {
